@@ -52,7 +52,7 @@ namespace SOLNOTEC.Tests
     }
 
     [Fact]
-    public void HttpRecordsAnswersAndTheLackOfOne()
+    public async Task HttpRecordsAnswersAndTheLackOfOne()
     {
       var probe = new TcpListener(IPAddress.Loopback, 0);
       probe.Start();
@@ -86,7 +86,7 @@ namespace SOLNOTEC.Tests
       Assert.False(http.Succeeded);
       Assert.Equal(404, http.Status);
 
-      server.Wait();
+      await server;
       listener.Stop();
       Assert.Null(http.getString("ok", 2));
       Assert.False(http.Answered);
