@@ -22,21 +22,21 @@ namespace SOLNOTEC.Tests
       polling.onTimedout = () =>
       {
         ticks.Enqueue(DateTime.UtcNow);
-        polling.Failed();
         if (ticks.Count == 1)
           throw new InvalidOperationException();
+        polling.Failed();
       };
       var calls = 0;
       var once = new SOLNOTECTimer(() => Interlocked.Increment(ref calls), 1, false, false);
       new SOLNOTECTimer(() => Interlocked.Increment(ref calls), 1, false, false).Dispose();
-      var start = DateTime.UtcNow;
       polling.Start(1);
 
-      Assert.True(Host.WaitFor(() => ticks.Count >= 3));
+      // Intervals of 1, 1, then 2 after the first Failed, then 2 again at the maximum.
+      Assert.True(Host.WaitFor(() => ticks.Count >= 4));
       polling.Dispose();
       var t = ticks.ToArray();
-      Assert.True((t[1] - t[0]).TotalMilliseconds > 1.5 * (t[0] - start).TotalMilliseconds);
-      Assert.True((t[2] - t[1]).TotalMilliseconds < 1.5 * (t[1] - t[0]).TotalMilliseconds);
+      Assert.True((t[2] - t[1]).TotalMilliseconds > 1.5 * (t[1] - t[0]).TotalMilliseconds);
+      Assert.True((t[3] - t[2]).TotalMilliseconds < 1.5 * (t[2] - t[1]).TotalMilliseconds);
       Assert.Equal(1, errors);
       Assert.Equal(1, calls);
       once.Dispose();
