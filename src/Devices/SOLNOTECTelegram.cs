@@ -163,11 +163,13 @@ namespace SOLNOTEC.Devices
             // reportFailure run and onInvalidToken not raised.
             bool invalid = false;
             bool ok = false;
+            TelegramError failure = null;
             try
             {
                 lock (sync)
                 {
                     ok = linkNow(token, out invalid);
+                    failure = LastError;
                 }
             }
             catch (Exception e)
@@ -176,7 +178,7 @@ namespace SOLNOTEC.Devices
             }
             // Runs for any false outcome, including one caused by an exception; reportFailure
             // stays silent when no LastError is recorded.
-            if (!ok) { reportFailure(); }
+            if (!ok) { reportFailure(failure); }
             if (invalid && onInvalidToken != null) { onInvalidToken(); }
             return ok;
         }
@@ -258,11 +260,13 @@ namespace SOLNOTEC.Devices
             // TelegramSend.toJson leaves out message_thread_id when it is 0, so the default thread
             // sends to the chat itself.
             bool invalid = false;
+            TelegramError failure = null;
             try
             {
                 lock (sync)
                 {
                     message = sendNow(chat, text, html, silent, thread, out invalid);
+                    failure = LastError;
                 }
             }
             catch (Exception e)
@@ -270,7 +274,7 @@ namespace SOLNOTEC.Devices
                 if (onException != null) { onException(whx(-2149), e); }
             }
             // A null message means failure whether it came from an exception or a failed call.
-            if (message == null) { reportFailure(); }
+            if (message == null) { reportFailure(failure); }
             if (invalid && onInvalidToken != null) { onInvalidToken(); }
             return message;
         }
@@ -285,18 +289,20 @@ namespace SOLNOTEC.Devices
             // does not.
             List<TelegramChat> found = null;
             bool invalid = false;
+            TelegramError failure = null;
             try
             {
                 lock (sync)
                 {
                     found = findChatsNow(out invalid);
+                    failure = LastError;
                 }
             }
             catch (Exception e)
             {
                 if (onException != null) { onException(whx(-2138), e); }
             }
-            if (found == null) { reportFailure(); }
+            if (found == null) { reportFailure(failure); }
             if (invalid && onInvalidToken != null) { onInvalidToken(); }
             return found;
         }
@@ -378,13 +384,13 @@ namespace SOLNOTEC.Devices
             return s.Substring(0, cut);
         }
 
-        // a failed call — reports the last error
-        private void reportFailure()
+        // a failed call — reports the error it recorded under the lock, which a later call may
+        // already have replaced in LastError
+        private void reportFailure(TelegramError e)
         {
             if (onConsole != null) { onConsole(whx(-2240)); }
-            TelegramError e = LastError;
-            // onError is skipped when no error was recorded, so a failure without LastError is
-            // only logged.
+            // onError is skipped when no error was recorded, so a failure without one is only
+            // logged.
             if (e != null && onError != null) { onError(whx(-2216) + e.text); }
         }
 

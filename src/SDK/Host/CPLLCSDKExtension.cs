@@ -184,7 +184,8 @@ namespace SOLNOTEC.SDK.Host
           finally
           {
             lock (refreshLock) // separate scope from above
-              refresher = null;
+              if (refresher == Thread.CurrentThread)
+                refresher = null;
           }
         };
         if (isTimerMissing)

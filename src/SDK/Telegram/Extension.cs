@@ -40,7 +40,7 @@ namespace SOLNOTEC.SDK.Telegram
     /// </summary>
     private string[] subscribeRequest;
     /// <summary>
-    /// True while the startup message sits in tasker, so it is never queued twice.
+    /// True while the startup message sits in tasker or is being sent, so it is never queued twice.
     /// </summary>
     private bool subscribeInFlight;
     /// <summary>
@@ -91,8 +91,13 @@ namespace SOLNOTEC.SDK.Telegram
     public override void Dispose()
     {
       onConsole?.Invoke(SOLNOTECStrings.DISPOSING);
-      // The retry timer is disposed before the queue it enqueues into.
-      subscribeRetry?.Dispose();
+      // The retry timer is disposed before the queue it enqueues into. The startup message is
+      // dropped with it, so a failed send that finishes now schedules no new timer.
+      lock (subscribeLock)
+      {
+        subscribeRequest = null;
+        subscribeRetry?.Dispose();
+      }
       tasker?.Dispose();
       tel?.Dispose();
       buttons?.Dispose();
@@ -159,27 +164,28 @@ namespace SOLNOTEC.SDK.Telegram
     }
 
     /// <summary>
-    /// Runs on the tasker thread. The in-flight flag is cleared before sending so a retry can queue
-    /// the request again. A delivered startup message is forgotten, and a failed one schedules a
-    /// retry. A successful ordinary send re-queues any startup message still pending.
+    /// Runs on the tasker thread. The in-flight flag is cleared only after sending, and a delivered
+    /// startup message is forgotten under the same lock, so a retry meanwhile can't queue a second
+    /// copy. A failed one schedules a retry. A successful ordinary send re-queues any startup
+    /// message still pending.
     /// </summary>
     private void asyncSend(string[] values)
     {
       onConsole?.Invoke(SOLNOTECStrings.ASYNC_SEND + values[0]);
       var isSubscribeRequest = values == subscribeRequest;
+      var result = sendOrSubscribe(values);
+
       if (isSubscribeRequest)
       {
         lock (subscribeLock)
+        {
           subscribeInFlight = false;
+          if (result)
+            subscribeRequest = null;
+        }
       }
-
-      var result = sendOrSubscribe(values);
-
       if (isSubscribeRequest && result)
-      {
-        subscribeRequest = null;
         return;
-      }
       if (isSubscribeRequest)
         retrySubscribe();
       else if (result && subscribeRequest != null)
@@ -269,7 +275,7 @@ namespace SOLNOTEC.SDK.Telegram
 
     /// <summary>
     /// Each failure replaces the timer with one that calls sendSubscribe. The count is never reset,
-    /// so after 60 failures no more retries are scheduled.
+    /// so after 60 failures no more retries are scheduled; none is after Dispose drops the request.
     /// </summary>
     private void retrySubscribe()
     {
@@ -281,7 +287,9 @@ namespace SOLNOTEC.SDK.Telegram
       if (tries > 60)
         return;
 
-      subscribeRetry = new SOLNOTECTimer(sendSubscribe, 60, false, false);
+      lock (subscribeLock)
+        if (subscribeRequest != null)
+          subscribeRetry = new SOLNOTECTimer(sendSubscribe, 60, false, false);
     }
 
     /// <summary>
