@@ -19,7 +19,7 @@ namespace SOLNOTEC.Support
 
     // CPLLCSDKExtension
     public const string TESTINGPATTERN = "Testing {0}";
-    public const string DISPOSEING_EXTENSION = "Disposing extension";
+    public const string DISPOSING_EXTENSION = "Disposing extension";
     public const string LINKING_AGAIN = "Linking again";
     public const string QUEUED_LINK_AGAIN = "Stale link, not scheduled again";
     public const string INVOKING_REFRESHER = "Invoking refresher {0}";
@@ -71,9 +71,9 @@ namespace SOLNOTEC.Support
     public const string RETRY_SUBSCRIBE = "{0} startup message retry {1}";
     public const string ACI_STARTUP_MDSL = "{0} apply configuration {1} step '{2}'";
     public const string EXT_SUCCESSFUL_MDSL = "Configuration accepted";
-    public const string OPTICS = "Checking token and chat";
-    public const string OPTICS_COMPLAINT = "Complaint ";
-    public const string OPTICS_VALUE = ": ";
+    public const string VALIDATING = "Checking token and chat";
+    public const string COMPLAINT = "Complaint ";
+    public const string COMPLAINT_VALUE = ": ";
     public const string SUBSCRIBING = "Not linked, the token is kept for the first send";
     public const string ERR_DEFAULTCHAT = "The default chat must be a chat id, such as -100123";
     public const string ERR_FAILED = "Failed: ";

@@ -123,7 +123,7 @@ namespace SOLNOTEC.SDK.Host
     /// </summary>
     public override void Dispose()
     {
-      onConsole?.Invoke(SOLNOTECStrings.DISPOSEING_EXTENSION);
+      onConsole?.Invoke(SOLNOTECStrings.DISPOSING_EXTENSION);
       licenseKind()?.Dispose();
       debugging()?.Dispose();
       stopTimer(true);

@@ -1,7 +1,7 @@
 /*
  * Sends chat-bot messages: each button press turns into a value array that goes through the tasker
  * queue to asyncSend, which delivers it via sendOrSubscribe. Applying configuration checks the
- * access token and default chat in optics, links the bot, picks a default chat, and only then
+ * access token and default chat in validate, links the bot, picks a default chat, and only then
  * builds the button actions and may queue a startup ("subscribe") message. That startup message
  * travels through the same queue. It is retried on a timer up to 60 times and is also queued again
  * after any successful button send. The saved MULTI value keeps a suggested chat tied to the bot
@@ -14,14 +14,16 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using SOLNOTEC.SDK.Device;
+using SOLNOTEC.SDK.Host;
 using SOLNOTEC.Support;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace SOLNOTEC.SDK.Telegram
 {
-  public class Extension : SOLNOTEC.SDK.Host.CPLLCSDKExtension
+  public class Extension : CPLLCSDKExtension
   {
     private CPLLCSDKDeviceButtonList buttons;
     private SOLNOTECTelegram tel;
@@ -30,10 +32,10 @@ namespace SOLNOTEC.SDK.Telegram
     private string accessToken = string.Empty;
     private string defaultChat = string.Empty;
     /// <summary>
-    /// Token and chat of the last full link; optics skips relinking while this matches and the bot
-    /// is still linked.
+    /// Token and chat of the last full link; validate skips relinking while this matches and the
+    /// bot is still linked.
     /// </summary>
-    private string linkedDet = string.Empty;
+    private string linkedDetails = string.Empty;
     private readonly object subscribeLock = new object();
     /// <summary>
     /// Pending startup message, recognised in asyncSend by reference; set to null once delivered.
@@ -53,8 +55,8 @@ namespace SOLNOTEC.SDK.Telegram
 
     // constructor
 
-    public Extension(Crestron.DeviceDrivers.EntityModel.DriverControllerCreationArgs args, Crestron.DeviceDrivers.SDK.DriverImplementationResources resources)
-      : base(args, resources, makedev(), settime(), SOLNOTECStrings.DEVICENAME)
+    public Extension(DriverControllerCreationArgs args, DriverImplementationResources resources)
+      : base(args, resources, makedev(), makesettings(), SOLNOTECStrings.DEVICENAME)
     {
       try
       {
@@ -74,7 +76,7 @@ namespace SOLNOTEC.SDK.Telegram
         buttons.onException = onException;
         buttons.Parameters = SOLNOTECStrings.BUTTON_PARAMETERS;
         buttons.Example = SOLNOTECStrings.BUTTON_EXAMPLE;
-        buttons.addAttributes = addAtributes;
+        buttons.addAttributes = addAttributes;
         buttons.onButtonPressed = buttonPressed;
 
         // Buttons define their attributes and apply configuration through this class's
@@ -109,11 +111,11 @@ namespace SOLNOTEC.SDK.Telegram
       if (tel != null)
         tel.onConsole = on ? toConsole : null;
     }
-    private static SOLNOTEC.BaseClass.SOLNOTECListButtonsDevice makedev()
+    private static SOLNOTECListButtonsDevice makedev()
     {
       return new SOLNOTECListButtonsDevice() { Name = SOLNOTECStrings.DEVICENAME, URL = SOLNOTECStrings.TELEGRAM_URL };
     }
-    private static CPLLCSDKDeviceSettings settime()
+    private static CPLLCSDKDeviceSettings makesettings()
     {
       return new CPLLCSDKDeviceSettings()
       {
@@ -142,7 +144,7 @@ namespace SOLNOTEC.SDK.Telegram
       };
     }
 
-    private void addAtributes()
+    private void addAttributes()
     {
       onConsole?.Invoke(SOLNOTECStrings.ADDING_ATTRIBUTES);
       nd.addString(SCALAR.ACCESSTOKEN, SOLNOTECStrings.SCALAR.ACCESSTOKEN.LABEL, SOLNOTECStrings.SCALAR.ACCESSTOKEN.PROMPT, string.Empty, true, false);
@@ -201,42 +203,42 @@ namespace SOLNOTEC.SDK.Telegram
     private bool sendOrSubscribe(string[] values)
     {
       onConsole?.Invoke(SOLNOTECStrings.ASYNC_SEND + string.Join(SOLNOTECStrings.COMMA_S, values));
-      var title = off(values, 0);
-      var identifier = off(values, 2);
-      var message = off(values, 3);
-      var detail = off(values, 5);
-      if (detail.Length == 0)
-        detail = defaultChat;
+      var title = valueAt(values, 0);
+      var identifier = valueAt(values, 2);
+      var message = valueAt(values, 3);
+      var chat = valueAt(values, 5);
+      if (chat.Length == 0)
+        chat = defaultChat;
 
-      if (detail.Length == 0)
+      if (chat.Length == 0)
       {
         onConsole?.Invoke(SOLNOTECStrings.ASYNC_SEND + title + SOLNOTECStrings.ASYNC_SEND_DESTINATION);
         return false;
       }
       var text = SOLNOTECTelegram.Compose(identifier, message.Length > 0 ? message : title);
-      var quiet = SOLNOTECTelegram.ParseSilent(off(values, 4));
-      var singular = tel.Send(detail, text, true, quiet, 0);
+      var quiet = SOLNOTECTelegram.ParseSilent(valueAt(values, 4));
+      var sent = tel.Send(chat, text, true, quiet, 0);
 
       // the chat was migrated: send again to the new chat id
-      var mid = singular != null ? 0 : tel.LastError?.migrate_to_chat_id ?? 0;
-      // mid is 0 when the send succeeded or the error carried no new chat id; otherwise the
+      var migrated = sent != null ? 0 : tel.LastError?.migrate_to_chat_id ?? 0;
+      // migrated is 0 when the send succeeded or the error carried no new chat id; otherwise the
       // message is sent once more to that id.
-      if (mid != 0)
+      if (migrated != 0)
       {
-        var id = mid.ToString();
-        onConsole?.Invoke(SOLNOTECStrings.ASYNC_SEND + title + SOLNOTECStrings.ASYNC_SEND_MIGRATED + detail + SOLNOTECStrings.ASYNC_SEND_TOID + id);
+        var id = migrated.ToString();
+        onConsole?.Invoke(SOLNOTECStrings.ASYNC_SEND + title + SOLNOTECStrings.ASYNC_SEND_MIGRATED + chat + SOLNOTECStrings.ASYNC_SEND_TOID + id);
         // The default chat follows the move only when the failed chat was the default. The saved
         // suggestion is rewritten only when no chat is configured.
-        if (detail == defaultChat)
+        if (chat == defaultChat)
         {
           defaultChat = id;
           if ((nd.getString(SCALAR.DEFAULTCHAT) ?? string.Empty).Trim().Length == 0)
             suggest(tel.Bot?.id ?? 0, id);
         }
-        singular = tel.Send(id, text, true, quiet, 0);
+        sent = tel.Send(id, text, true, quiet, 0);
       }
-      onConsole?.Invoke(SOLNOTECStrings.ASYNC_SEND + title + SOLNOTECStrings.ASYNC_SEND_RESULT + (singular != null ? string.Format(SOLNOTECStrings.ASYNC_SEND_ID, singular.message_id) : SOLNOTECStrings.ASYNC_SEND_ERROR + tel.LastError?.text));
-      return singular != null;
+      onConsole?.Invoke(SOLNOTECStrings.ASYNC_SEND + title + SOLNOTECStrings.ASYNC_SEND_RESULT + (sent != null ? string.Format(SOLNOTECStrings.ASYNC_SEND_ID, sent.message_id) : SOLNOTECStrings.ASYNC_SEND_ERROR + tel.LastError?.text));
+      return sent != null;
     }
     /// <summary>
     /// Any call after the first returns at once, even if the first found the option off.
@@ -249,8 +251,8 @@ namespace SOLNOTEC.SDK.Telegram
 
       subscribeOn = true;
 
-      var details = nd.getBool(BOOLEAN.SUBSCRIBE);
-      if (!details)
+      var enabled = nd.getBool(BOOLEAN.SUBSCRIBE);
+      if (!enabled)
         return;
 
       var parameters = nd.getParameters(PARAMETERS.SUBSCRIBE, 3);
@@ -282,9 +284,7 @@ namespace SOLNOTEC.SDK.Telegram
       onConsole?.Invoke(string.Format(SOLNOTECStrings.RETRY_SUBSCRIBE, SOLNOTECStrings.DEVICENAME, subscribeRetries));
 
       subscribeRetry?.Dispose();
-      var tries = subscribeRetries + 1;
-      subscribeRetries = tries;
-      if (tries > 60)
+      if (++subscribeRetries > 60)
         return;
 
       lock (subscribeLock)
@@ -295,18 +295,18 @@ namespace SOLNOTEC.SDK.Telegram
     /// <summary>
     /// Returns an empty string for an index past the end or a null entry, and trims the rest.
     /// </summary>
-    private static string off(string[] values, int i)
+    private static string valueAt(string[] values, int i)
     {
       if (i >= values.Length)
         return string.Empty;
       return (values[i] ?? string.Empty).Trim();
     }
     /// <summary>
-    /// optics runs only when the base step found no errors. Buttons, events, initialization and the
-    /// startup message follow only if optics added none. Exceptions are reported, and the errors
-    /// collected so far are still returned.
+    /// validate runs only when the base step found no errors. Buttons, events, initialization and
+    /// the startup message follow only if validate added none. Exceptions are reported, and the
+    /// errors collected so far are still returned.
     /// </summary>
-    protected override Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
+    protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
     {
       try
       {
@@ -318,7 +318,7 @@ namespace SOLNOTEC.SDK.Telegram
         _ = base.ApplyConfigurationItems(action, stepId, values);
 
         if (eDict.Count == 0)
-          optics();
+          validate();
 
         if (eDict.Count == 0)
         {
@@ -345,12 +345,12 @@ namespace SOLNOTEC.SDK.Telegram
     /// Validates the token, then any configured chat. checkLogin false marks the token invalid.
     /// null defers the token and falls back to the saved suggestion of any bot, which also happens
     /// when Link fails. After a successful link the configured chat is used, or findChats supplies
-    /// one. linkedDet is recorded only once a chat is known, so the next apply tries again
+    /// one. linkedDetails is recorded only once a chat is known, so the next apply tries again
     /// otherwise.
     /// </summary>
-    private void optics()
+    private void validate()
     {
-      onConsole?.Invoke(SOLNOTECStrings.OPTICS);
+      onConsole?.Invoke(SOLNOTECStrings.VALIDATING);
 
       accessToken = (nd.getString(SCALAR.ACCESSTOKEN) ?? string.Empty).Trim();
       var chat = (nd.getString(SCALAR.DEFAULTCHAT) ?? string.Empty).Trim();
@@ -363,13 +363,13 @@ namespace SOLNOTEC.SDK.Telegram
 
       if (chat.Length > 0 && !SOLNOTECTelegram.IsValidChat(chat))
       {
-        optics(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_DEFAULTCHAT);
+        complain(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_DEFAULTCHAT);
         return;
       }
 
       var details = accessToken + SOLNOTECStrings.KEYDELIMITER + chat;
 
-      if (details == linkedDet && tel.isLinked)
+      if (details == linkedDetails && tel.isLinked)
         return;
 
       var probe = tel.checkLogin(accessToken);
@@ -392,7 +392,7 @@ namespace SOLNOTEC.SDK.Telegram
       defaultChat = chat.Length > 0 ? chat : findChats();
       if (defaultChat.Length == 0)
         return;
-      linkedDet = details; // fully linked
+      linkedDetails = details; // fully linked
     }
     /// <summary>
     /// Resolves the chat id used when none is configured.  A previously suggested id is reused
@@ -410,7 +410,7 @@ namespace SOLNOTEC.SDK.Telegram
       var chats = tel.FindChats();
       if (chats == null)
       {
-        optics(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_FAILED + tel.LastError?.text + SOLNOTECStrings.ERR_FIND_CHATS);
+        complain(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_FAILED + tel.LastError?.text + SOLNOTECStrings.ERR_FIND_CHATS);
         return string.Empty;
       }
       // Exactly one chat is adopted and remembered for this bot.
@@ -423,12 +423,12 @@ namespace SOLNOTEC.SDK.Telegram
       }
       if (chats.Count == 0)
       {
-        optics(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_FIND_NONE + tel.Bot?.username + SOLNOTECStrings.ERR_FIND_NONE_TEXT);
+        complain(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_FIND_NONE + tel.Bot?.username + SOLNOTECStrings.ERR_FIND_NONE_TEXT);
         return string.Empty;
       }
       // a default chat can not be decided
-      var list = string.Join(SOLNOTECStrings.COMMA_S, System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(chats, 5), (_) => _.id + SOLNOTECStrings.COLON + _.name));
-      optics(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_FIND_MANY + list);
+      var list = string.Join(SOLNOTECStrings.COMMA_S, chats.Take(5).Select(found => found.id + SOLNOTECStrings.COLON + found.name));
+      complain(SCALAR.DEFAULTCHAT, SOLNOTECStrings.ERR_FIND_MANY + list);
       return string.Empty;
     }
     // a default chat id suggested by a previous probe, keyed by the bot that issued it
@@ -444,8 +444,8 @@ namespace SOLNOTEC.SDK.Telegram
         return string.Empty;
 
       var owner = details.Substring(0, mark);
-      var lays = key == 0 || (owner == "0") || (owner == key.ToString());
-      if (!lays)
+      var isOwner = key == 0 || (owner == "0") || (owner == key.ToString());
+      if (!isOwner)
         return string.Empty;
 
       return details.Substring(mark + 1);
@@ -459,13 +459,13 @@ namespace SOLNOTEC.SDK.Telegram
     /// <summary>
     /// Only the first complaint per field is kept.
     /// </summary>
-    private void optics(string tag, string mark)
+    private void complain(string tag, string text)
     {
-      onConsole?.Invoke(SOLNOTECStrings.OPTICS_COMPLAINT + tag + SOLNOTECStrings.OPTICS_VALUE + mark);
+      onConsole?.Invoke(SOLNOTECStrings.COMPLAINT + tag + SOLNOTECStrings.COMPLAINT_VALUE + text);
       if (eDict.ContainsKey(tag))
         return;
 
-      eDict.Add(tag, mark);
+      eDict.Add(tag, text);
     }
     public override void onInitialize()
     {
