@@ -77,21 +77,18 @@ namespace SOLNOTEC.SDK.Host
         setNativePools(nativePools(args));
 
         debuggingKind(new SOLNOTECDebugSwitch(Assembly.GetExecutingAssembly(), module, CPLLCIO.isTesting()));
-        {
-          onConsole = this.toLog;
-          isTesting = debugging().isOn;
-          Settings.isTesting = isTesting;
+        onConsole = this.toLog;
+        isTesting = debugging().isOn;
+        Settings.isTesting = isTesting;
 
-          // Properties UI is removed when the settings declare no UI.
-          if (!Settings.hasUi)
-            removePropertiesUI();
+        // Properties UI is removed when the settings declare no UI.
+        if (!Settings.hasUi)
+          removePropertiesUI();
 
-          onConsole?.Invoke(string.Format(SOLNOTECStrings.TESTINGPATTERN, isTesting));
+        onConsole?.Invoke(string.Format(SOLNOTECStrings.TESTINGPATTERN, isTesting));
 
-          establishLicense(); // license before debugger
-          establishDebugging();
-        }
-
+        establishLicense(); // license before debugger
+        establishDebugging();
       }
       catch (Exception err)
       {
@@ -440,14 +437,14 @@ namespace SOLNOTEC.SDK.Host
       onConsole?.Invoke(string.Format(SOLNOTECStrings.CIE_FIRST, _firstApply));
       if (_firstApply)
       {
-        var save = false;
+        var hasTimer = false;
         lock (refreshLock)
         {
-          save = refreshTimer != null;
+          hasTimer = refreshTimer != null;
         }
-        if (save)
+        if (hasTimer)
         {
-          var keys = new System.Collections.Generic.List<string>();
+          var keys = new List<string>();
           foreach (var item in eDict)
             if (item.Value == UIJoinsHiding.KNOWNPATTERN)
               keys.Add(item.Key);
@@ -487,9 +484,9 @@ namespace SOLNOTEC.SDK.Host
     {
       debugging().Log(text);
     }
-    private void signalRefresher(Tuple<string, Action> arg1)
+    private void signalRefresher(Tuple<string, Action> item)
     {
-      signalRefresher(arg1.Item1, arg1.Item2);
+      signalRefresher(item.Item1, item.Item2);
     }
     /// <summary>
     /// Returns false when Resources or its InitLogger is null.
