@@ -89,8 +89,8 @@ namespace SOLNOTEC.Devices
             set
             {
                 setConsole(value);
-                SOLNOTECHttp builder = getHttp();
-                if (builder != null) { builder.onConsole = value; }
+                SOLNOTECHttp connection = getHttp();
+                if (connection != null) { connection.onConsole = value; }
             }
         }
         private Action<string> getConsole() { return console; }
@@ -149,7 +149,7 @@ namespace SOLNOTEC.Devices
             // nothing and the call just logs and resets the flag.
             if (onConsole != null) { onConsole(whx(-2179)); }
             getHttp()?.Dispose();
-            setHttp((SOLNOTECHttp)null);
+            setHttp(null);
             setLinked(false);
         }
 
@@ -192,7 +192,7 @@ namespace SOLNOTEC.Devices
             lock (sync)
             {
                 closeHttp();
-                setBot((TelegramUser)null);
+                setBot(null);
                 setStagedToken((token ?? string.Empty).Trim());
                 setTokenStaged(IsValidToken(getStagedToken()));
             }
@@ -214,22 +214,22 @@ namespace SOLNOTEC.Devices
                 // A malformed token gets a definite false without any network call.
                 return false;
             }
-            SOLNOTECHttp builder = null;
+            SOLNOTECHttp connection = null;
             bool? decided = null;
             try
             {
                 // Passes 8 as the wait to connect; a failed connection returns null and leaves the
                 // verdict null.
-                builder = connect(token.Trim(), 8);
-                if (builder != null)
+                connection = connect(token.Trim(), 8);
+                if (connection != null)
                 {
                     // Only the outcome matters; the decoded body is discarded.
-                    builder.getJSON<object>(whx(-2136), 1);
-                    if (builder.Succeeded)
+                    connection.getJSON<object>(whx(-2136), 1);
+                    if (connection.Succeeded)
                     {
                         decided = true;
                     }
-                    else if (builder.Answered && (builder.Status == 401 || builder.Status == 404))
+                    else if (connection.Answered && (connection.Status == 401 || connection.Status == 404))
                     {
                         // Any other answered status, such as 500, is not a verdict on the token
                         // and leaves null.
@@ -244,7 +244,7 @@ namespace SOLNOTEC.Devices
                 // null.
                 decided = null;
             }
-            finally { builder?.Dispose(); }
+            finally { connection?.Dispose(); }
             return decided;
         }
 
@@ -444,16 +444,15 @@ namespace SOLNOTEC.Devices
         // call — one method call, one fresh response object. GET without a
         // query, otherwise the query is posted as JSON.
         //------------------------------------------------------------------
-        private T call<T>(SOLNOTECHttp builder, string method, Dictionary<string, object> query) where T : class
+        private T call<T>(SOLNOTECHttp connection, string method, Dictionary<string, object> query) where T : class
         {
             if (onConsole != null) { onConsole(whx(-2317) + method); }
             // Cleared first so LastError after the call describes only this method.
-            setLastError((TelegramError)null);
-            TelegramReply<T> reply;
+            setLastError(null);
             string text = (query == null)
-                ? builder.getString(method, 1)
-                : builder.postString(method, JsonConvert.SerializeObject(query), null, whx(-2130));
-            reply = null;
+                ? connection.getString(method, 1)
+                : connection.postString(method, JsonConvert.SerializeObject(query), null, whx(-2130));
+            TelegramReply<T> reply = null;
             try
             {
                 // Parses only a body whose first non-space text matches whx(-2330); any other body
@@ -471,7 +470,7 @@ namespace SOLNOTEC.Devices
             }
             // Success needs both the envelope's ok and a successful transport status; either alone
             // is treated as a failure.
-            if (reply != null && reply.ok && builder.Succeeded)
+            if (reply != null && reply.ok && connection.Succeeded)
             {
                 return reply.result;
             }
@@ -481,12 +480,12 @@ namespace SOLNOTEC.Devices
             // and retry_after 5; missing parameters give 0.
             setLastError(new TelegramError
             {
-                error_code = reply != null && reply.error_code > 0 ? reply.error_code : builder.Status,
+                error_code = reply != null && reply.error_code > 0 ? reply.error_code : connection.Status,
                 description = reply != null && !string.IsNullOrEmpty(reply.description)
                     ? reply.description
-                    : (builder.Answered ? string.Format(whx(-2252), builder.Status) : builder.NoAnswerReason),
-                retry_after = (reply != null) ? (int?)reply.parameters?.retry_after ?? 0 : 0,
-                migrate_to_chat_id = (reply != null) ? (long?)reply.parameters?.migrate_to_chat_id ?? 0L : 0L
+                    : (connection.Answered ? string.Format(whx(-2252), connection.Status) : connection.NoAnswerReason),
+                retry_after = (reply != null) ? reply.parameters?.retry_after ?? 0 : 0,
+                migrate_to_chat_id = (reply != null) ? reply.parameters?.migrate_to_chat_id ?? 0L : 0L
             });
             if (onConsole != null) { onConsole(whx(-2317) + method + whx(-2140) + LastError.text); }
             return null;
@@ -510,18 +509,18 @@ namespace SOLNOTEC.Devices
 
         public Dictionary<string, object> toJson()
         {
-            Dictionary<string, object> g = new Dictionary<string, object>
+            Dictionary<string, object> json = new Dictionary<string, object>
             {
                 {
                     "chat_id", chat_id
                 },
                 { "text", text }
             };
-            if (!string.IsNullOrEmpty(parse_mode)) { g["parse_mode"] = parse_mode; }
+            if (!string.IsNullOrEmpty(parse_mode)) { json["parse_mode"] = parse_mode; }
             // A false value is left out rather than sent.
-            if (disable_notification) { g["disable_notification"] = true; }
-            if (message_thread_id != 0) { g["message_thread_id"] = message_thread_id; }
-            return g;
+            if (disable_notification) { json["disable_notification"] = true; }
+            if (message_thread_id != 0) { json["message_thread_id"] = message_thread_id; }
+            return json;
         }
     }
 

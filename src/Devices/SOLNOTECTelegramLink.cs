@@ -25,16 +25,16 @@ namespace SOLNOTEC.Devices
         private bool linkNow(string token, out bool invalid)
         {
             invalid = false;
-            SOLNOTECHttp builder = connect((token ?? string.Empty).Trim(), maxWait);
-            TelegramUser me = builder != null ? call<TelegramUser>(builder, "getMe", null) : null;
+            SOLNOTECHttp connection = connect((token ?? string.Empty).Trim(), maxWait);
+            TelegramUser me = connection != null ? call<TelegramUser>(connection, "getMe", null) : null;
             if (me == null)
             {
                 invalid = isTokenRejected();
-                builder?.Dispose();
+                connection?.Dispose();
                 return false;
             }
             closeHttp();
-            setHttp(builder);
+            setHttp(connection);
             setBot(me);
             setLinked(true);
             return true;
